@@ -87,7 +87,7 @@ namespace MelviRix.SerialNo
 
                         string tempFileName = Guid.NewGuid().ToString();
 
-                        string path = folder + "\\" + tempFileName + extName;
+                        string path = Path.Combine(folder, tempFileName + extName);
                         isImportSuccess = auth.Save(path);
                         if (isImportSuccess)
                         {
@@ -282,7 +282,7 @@ namespace MelviRix.SerialNo
 
         private static string GetAuthFolder()
         {
-            string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + AuthManager.authFileSubFolder;
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), AuthManager.authFileSubFolder);
 
 
             if (!Directory.Exists(folder))
