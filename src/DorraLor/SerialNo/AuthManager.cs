@@ -36,8 +36,6 @@ namespace MelviRix.SerialNo
 
             try
             {
-                SerialNoChecker checker = new SerialNoChecker();
-
                 if (path == "")
                 {
                     path = GetAuthFolder();
