@@ -21,8 +21,6 @@ namespace MelviRix.SerialNo
         private static List<Auth> auths = new List<Auth>();
         private static string currentDevice;
 
-        private static readonly string keyContainerName = "ExampleKeyContainer"; 
-        
         public static string authFileSubFolder = "iSMARTDAC_Data";
 
         public AuthManager()
